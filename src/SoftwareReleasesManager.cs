@@ -1,5 +1,4 @@
 using InTheHand.Net.Bluetooth;
-using InTheHand.Net.Bluetooth.AttributeIds;
 using InTheHand.Net.Sockets;
 using Newtonsoft.Json;
 using Ookii.Dialogs.Wpf;

@@ -151,7 +151,6 @@ namespace EldeTix.MeasurementBrowser
 
                 if (TemplateSheetExists)
                 {
-                    ExcelPackage.LicenseContext = LicenseContext.Commercial;
                     // The workbook is saved into memory first so the existing output file is
                     // deleted only after the whole sheet has been built.
                     MemoryStream stream = new MemoryStream();
