@@ -44,6 +44,18 @@ namespace EldeTix.Tests
         }
 
         [Fact]
+        public void RenameRaisesAnEditOnlyOnAChange()
+        {
+            // MainWindow saves the list on OnMeterInfoEdited.
+            MeterEntry meter = new MeterEntry { Name = "Hall" };
+            int edits = 0;
+            meter.OnMeterInfoEdited += (sender, e) => edits++;
+            meter.Name = "Stage";
+            meter.Name = "Stage";
+            Assert.Equal(1, edits);
+        }
+
+        [Fact]
         public void CompareStatusFollowsTheSavedList()
         {
             VersionInfo version = new VersionInfo(3, 4, 5, 1);
