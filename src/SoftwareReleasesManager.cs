@@ -404,7 +404,7 @@ namespace EldeTix
         private static void ConfigureServicePoint()
         {
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
         }
 
         public static List<SoftwareReleasesManager> GetDownloadable(VersionInfo referenceVersion)
