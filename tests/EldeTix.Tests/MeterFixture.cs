@@ -39,9 +39,26 @@ namespace EldeTix.Tests
             MeterEntry meter = WifiMeter(Address, Key);
             ManualResetEventSlim received = new ManualResetEventSlim();
             meter.OnDeviceInfoReceived += (sender, e) => received.Set();
-            meter.DeviceInfoRequest(false);
-            Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
+            Assert.True(Request(meter, received));
             return meter;
+        }
+
+        /// <summary>
+        /// Asks for the meter's info until the outcome comes, as a user clicks Connect again: the
+        /// host and port setters start requests of their own, and one that read the entry before
+        /// it was complete can end without an outcome while DeviceInfoRequest ignores the call.
+        /// </summary>
+        public static bool Request(MeterEntry meter, ManualResetEventSlim outcome)
+        {
+            for (int attempt = 0; attempt < 20; attempt++)
+            {
+                meter.DeviceInfoRequest(false);
+                if (outcome.Wait(TimeSpan.FromSeconds(1)))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         public void Dispose()

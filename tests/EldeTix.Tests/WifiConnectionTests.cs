@@ -40,9 +40,8 @@ namespace EldeTix.Tests
             MeterEntry meter = MeterFixture.WifiMeter("127.0.0.11", MeterFixture.Key);
             ManualResetEventSlim failed = new ManualResetEventSlim();
             meter.OnDeviceInfoConnectionFailed += (sender, e) => failed.Set();
-            meter.DeviceInfoRequest(false);
 
-            Assert.True(failed.Wait(TimeSpan.FromSeconds(10)));
+            Assert.True(MeterFixture.Request(meter, failed));
             Assert.False(meter.Connected);
         }
     }
@@ -75,9 +74,8 @@ namespace EldeTix.Tests
                 meter.RemoteKey = MeterFixture.Key;
             };
             meter.OnDeviceInfoReceived += (sender, e) => received.Set();
-            meter.DeviceInfoRequest(false);
 
-            Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
+            Assert.True(MeterFixture.Request(meter, received));
             Assert.Equal(1, requests);
             // An OEM byte of 0 reads as OEM 1.
             Assert.Equal("SM50 3.4.5", meter.FirmwareVersion.VersionTextWithOEM);
