@@ -36,11 +36,11 @@ namespace FakeMeter
         private Process FtpServer;
         private readonly List<TcpClient> Clients = new List<TcpClient>();
 
-        public string Address { get; private set; }
-        public int Port { get; private set; }
-        public string SerialNumber { get; private set; }
-        public string Key { get; private set; }
-        public string Folder { get; private set; }
+        private string Address { get; set; }
+        private int Port { get; set; }
+        private string SerialNumber { get; set; }
+        private string Key { get; set; }
+        private string Folder { get; set; }
 
         /// <summary>
         /// A meter with a key stays locked until it gets that key, then stays unlocked for every

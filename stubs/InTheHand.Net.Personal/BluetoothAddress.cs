@@ -35,15 +35,13 @@ namespace InTheHand.Net
         }
     }
 
+    /// <summary>
+    /// Without a radio, an end point is never connected to.
+    /// </summary>
     public class BluetoothEndPoint
     {
-        public BluetoothAddress Address { get; private set; }
-        public Guid Service { get; private set; }
-
         public BluetoothEndPoint(BluetoothAddress address, Guid service)
         {
-            Address = address;
-            Service = service;
         }
     }
 }

@@ -4,11 +4,8 @@ namespace InTheHand.Net.Sockets
 {
     public class BluetoothClient
     {
-        public BluetoothEndPoint LocalEndPoint { get; private set; }
-
         public BluetoothClient(BluetoothEndPoint localEndPoint)
         {
-            LocalEndPoint = localEndPoint;
         }
     }
 

@@ -30,11 +30,8 @@ namespace InTheHand.Net.Bluetooth
         public event EventHandler<DiscoverDevicesEventArgs> DiscoverDevicesProgress;
         public event EventHandler<DiscoverDevicesEventArgs> DiscoverDevicesComplete;
 
-        public BluetoothClient Client { get; private set; }
-
         public BluetoothComponent(BluetoothClient client)
         {
-            Client = client;
         }
 
         /// <summary>
