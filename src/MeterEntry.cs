@@ -417,6 +417,7 @@ namespace EldeTix
                         // truncated package.
                         if (StopUpdateTransfer)
                         {
+                            fileWrapper.RescanDirectory(targetDir + "/");
                             fileWrapper.Delete(targetPath);
                             EAPWriteProgress = 0d;
                             UpdateDeviceStatus = "Cancelled";

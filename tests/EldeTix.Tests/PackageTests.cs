@@ -185,6 +185,28 @@ namespace EldeTix.Tests
             Assert.Equal("UPD1", Fixture.Meter.LastSelectedApp);
         }
 
+        [Fact]
+        public void CancelledTransferLeavesNoPackageOnTheMeter()
+        {
+            string updates = Path.Combine(Fixture.Folder, "UPDATES");
+            Directory.CreateDirectory(updates);
+            string package = Path.Combine(Downloads, "pkg3_4_6_SM90.eap");
+            File.WriteAllBytes(package, new byte[10000000]);
+            MeterEntry meter = Fixture.ConnectedMeter();
+            meter.RebootOnUpdateInstall = false;
+            meter.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "EAPWriteProgress" && meter.EAPWriteProgress > 0)
+                {
+                    meter.CancelTransfer();
+                }
+            };
+            Transfer(meter, package);
+            Assert.Equal("Cancelled", meter.UpdateDeviceStatus);
+            Assert.Equal(0d, meter.EAPWriteProgress);
+            Assert.False(File.Exists(Path.Combine(updates, "UPDATE.EAP")));
+        }
+
         private static void Transfer(MeterEntry meter, string package)
         {
             int started = 0;
