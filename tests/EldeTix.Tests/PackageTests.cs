@@ -71,6 +71,7 @@ namespace EldeTix.Tests
     {
         public MeterToUpdate() : base("127.0.0.14", 3)
         {
+            Directory.CreateDirectory(Path.Combine(Folder, "UPDATES"));
         }
     }
 
@@ -161,7 +162,6 @@ namespace EldeTix.Tests
         public void UpdateTransfersThePackageAndRebootsOnlyWhenAsked()
         {
             string updates = Path.Combine(Fixture.Folder, "UPDATES");
-            Directory.CreateDirectory(updates);
             File.WriteAllText(Path.Combine(updates, "UPDATE.EAP"), "an older and longer package");
             string package = Download("pkg3_4_6_SM90.eap", "new package");
 
@@ -188,12 +188,8 @@ namespace EldeTix.Tests
         [Fact]
         public void CancelledTransferLeavesNoPackageOnTheMeter()
         {
-            string updates = Path.Combine(Fixture.Folder, "UPDATES");
-            Directory.CreateDirectory(updates);
-            string package = Path.Combine(Downloads, "pkg3_4_6_SM90.eap");
-            File.WriteAllBytes(package, new byte[10000000]);
+            string package = Download("pkg3_4_6_SM90.eap", new string('0', 10000000));
             MeterEntry meter = Fixture.ConnectedMeter();
-            meter.RebootOnUpdateInstall = false;
             meter.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == "EAPWriteProgress" && meter.EAPWriteProgress > 0)
@@ -204,7 +200,7 @@ namespace EldeTix.Tests
             Transfer(meter, package);
             Assert.Equal("Cancelled", meter.UpdateDeviceStatus);
             Assert.Equal(0d, meter.EAPWriteProgress);
-            Assert.False(File.Exists(Path.Combine(updates, "UPDATE.EAP")));
+            Assert.False(File.Exists(Path.Combine(Fixture.Folder, "UPDATES", "UPDATE.EAP")));
         }
 
         private static void Transfer(MeterEntry meter, string package)
