@@ -100,6 +100,7 @@ namespace EldeTix
                         // The slot is released before returning, so every path through the try
                         // frees exactly the one WaitOne taken above.
                         resp = (FtpWebResponse)request.GetResponse();
+                        resp.Close();
                         if (TransferLock != null)
                             TransferLock.Release();
                         return true;
@@ -152,6 +153,8 @@ namespace EldeTix
                             newDir.Files.Add(new FileContents(name));
 
                         }
+                        reader.Close();
+                        response.Close();
                         // Added only once the listing succeeded; a directory that never lists
                         // stays absent, which DirectoryExists reports as false.
                         if (DirectoriesScanned.Any(dir => dir == newDir) == false)
@@ -263,8 +266,8 @@ namespace EldeTix
 
                 FtpWebRequest request = GetFTPRequest(path, WebRequestMethods.Ftp.DownloadFile);
                 // Cancelling aborts the request so a blocked GetResponse or Read throws and the
-                // slot is freed in the catch.
-                cancel.Register(() => request.Abort());
+                // slot is freed in the catch. The registration ends with this try.
+                using CancellationTokenRegistration registration = cancel.Register(() => request.Abort());
                 try
                 {
                     FtpWebResponse response = (FtpWebResponse)request.GetResponse();
@@ -314,6 +317,9 @@ namespace EldeTix
                 {
                     if (TransferLock != null)
                         TransferLock.Release();
+                    // A cancelled download is aborted on purpose, so it is not retried.
+                    if (cancel.IsCancellationRequested)
+                        return null;
                     if (transferStatus != null)
                        transferStatus.HandleError(e);
 

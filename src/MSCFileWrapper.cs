@@ -106,9 +106,8 @@ namespace EldeTix
 
         public override Stream OpenWrite(string path)
         {
-            // File.OpenWrite does not truncate, so a shorter write leaves the old bytes at the end
-            // of the file.
-            return File.OpenWrite(path);
+            // An existing file is truncated, so a shorter write leaves none of the old bytes.
+            return File.Create(path);
 
         }
 

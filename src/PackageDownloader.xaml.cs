@@ -72,6 +72,7 @@ namespace EldeTix
                 new List<SoftwareReleasesManager>(SoftwareReleasesManager.GetInstalled(TargetDevice != null ? TargetDevice.FirmwareVersion : new VersionInfo(), ShowRemoteDisplays));
 
             InstalledFeatures = new ObservableCollection<SoftwareReleasesManager>(InstalledPackages);
+            UpdateProperty("InstalledFeatures");
         }
 
         private List<MeterEntry> AllMeters = new List<MeterEntry>();
@@ -118,6 +119,22 @@ namespace EldeTix
                 TargetDevice.OnUpdateTransferStarted += OnUpdateTransferStarted;
                 TargetDevice.OnUpdateTransferFinished += OnUpdateTransferFinished;
             }
+            // The meter, the meter list and the target OEM are set after DataContext, so their
+            // readers are told.
+            UpdateProperty("TargetDevice");
+            UpdateProperty("TargetOEMName");
+            UpdateProperty("BatchUpdateVisible");
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            // The meter outlives this window, so its transfer events are released here.
+            if (TargetDevice != null)
+            {
+                TargetDevice.OnUpdateTransferStarted -= OnUpdateTransferStarted;
+                TargetDevice.OnUpdateTransferFinished -= OnUpdateTransferFinished;
+            }
+            base.OnClosed(e);
         }
 
         private void OnUpdateTransferStarted(object sender, EventArgs e)

@@ -67,7 +67,7 @@ namespace EldeTix
 
         internal class RemoteDisplayDownloader : IPackageLoader
         {
-            private static string UrlBase = "http://www.vendor-downloads.example/phocadownload/";
+            private static string UrlBase = "https://www.vendor-downloads.example/phocadownload/";
 
             internal string Extension { get; private set; } = ".rar";
 
@@ -154,7 +154,7 @@ namespace EldeTix
         internal abstract class MeterEAPLoader : IPackageLoader
         {
 
-            private static string UrlBase = "http://www.vendor-downloads.example/phocadownload/";
+            private static string UrlBase = "https://www.vendor-downloads.example/phocadownload/";
             public string EAPPath => EAPCollectionPath + "/" + PackageFileName;
             private static string EAPCollectionPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/EldeTix/EAP";
             public abstract string PackageFileName
@@ -192,7 +192,7 @@ namespace EldeTix
 
                 try
                 {
-                    using (var fileStream = new System.IO.FileStream(TargetPath, FileMode.OpenOrCreate))
+                    using (var fileStream = new System.IO.FileStream(TargetPath, FileMode.Create))
                     {
                         stream.CopyTo(fileStream);
                     }
@@ -410,7 +410,7 @@ namespace EldeTix
         public static List<SoftwareReleasesManager> GetDownloadable(VersionInfo referenceVersion)
 
         {
-            var UrlBase = "http://www.vendor-downloads.example/phocadownload/";
+            var UrlBase = "https://www.vendor-downloads.example/phocadownload/";
             var indexPath = UrlBase + "/BRIDX.TXT";
             var result = new List<SoftwareReleasesManager>();
 
@@ -528,7 +528,7 @@ namespace EldeTix
                         {
                             var verStr = Path.GetFileName(var);
                             var parts = verStr.Split('_');
-                            if (parts.Length == 3)
+                            if (parts.Length == 3 && parts.All(part => int.TryParse(part, out _)))
                             {
                                 var major = int.Parse(parts[0]);
                                 var minor = int.Parse(parts[1]);
@@ -559,7 +559,7 @@ namespace EldeTix
             {
                 if (Package.SourcePathCompatible(path))
                 {
-                    using (var fileStream = new System.IO.FileStream(path, FileMode.Open))
+                    using (var fileStream = new System.IO.FileStream(path, FileMode.Open, FileAccess.Read))
                     {
                         Package.Save(fileStream);
                     }
@@ -641,9 +641,10 @@ namespace EldeTix
                     downloader.DownloadDataCompleted += DownloadCompleted;
                     downloader.DownloadDataAsync(new Uri(Package.SourcePath));
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     downloader = null;
+                    Status = "Download failed: " + e.Message;
                 }
             }
         }
@@ -716,7 +717,7 @@ namespace EldeTix
                     Package.Save(stream);
 
                 }
-                Status = "Ok";
+                Status = Package.Status;
             }
             catch
             {
@@ -736,7 +737,7 @@ namespace EldeTix
             {
                 if (Package.SourcePathCompatible(path))
                 {
-                    using (var fileStream = new System.IO.FileStream(path, FileMode.Open))
+                    using (var fileStream = new System.IO.FileStream(path, FileMode.Open, FileAccess.Read))
                     {
                         Package.Save(fileStream);
                     }

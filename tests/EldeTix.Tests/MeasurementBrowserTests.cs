@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using EldeTix.MeasurementBrowser;
 using Xunit;
 
@@ -87,6 +89,18 @@ namespace EldeTix.Tests
             Assert.Equal("Note 2", File.ReadAllText(Path.Combine(target, "MEAS0002.TXT")));
             Assert.Equal("Exporting checked measurements: 2/2", transfer.TransferStatus.Status);
             Directory.Delete(target, true);
+        }
+
+        [Fact]
+        public void CancelledReadEndsWithoutRetrying()
+        {
+            MeasurementFileList list = Fixture.SplMeasurements();
+            CancellationTokenSource cancel = new CancellationTokenSource();
+            cancel.Cancel();
+            Stopwatch watch = Stopwatch.StartNew();
+
+            Assert.Null(list.MeterFileWrapper.OpenRead(list.Measurements[0].MeasurementFilePath, null, cancel.Token));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5));
         }
 
         [Fact]

@@ -127,6 +127,23 @@ namespace EldeTix.Tests
         }
 
         [Fact]
+        public void ShorterPackageReplacesTheWholeFile()
+        {
+            SoftwareReleasesManager firmware = SoftwareReleasesManager.PackageFromFileName("pkg3_5_0_SM90.eap");
+            firmware.SaveFrom(Download("pkg3_5_0_SM90.eap", "an older and longer package"));
+            firmware.SaveFrom(Download("pkg3_5_0_SM90.eap", "new package"));
+            Assert.Equal("new package", File.ReadAllText(firmware.EAPPath));
+
+            string onDrive = Path.Combine(Downloads, "UPDATE.EAP");
+            File.WriteAllText(onDrive, "an older and longer package");
+            using (StreamWriter writer = new StreamWriter(new MSCFileWrapper().OpenWrite(onDrive)))
+            {
+                writer.Write("new package");
+            }
+            Assert.Equal("new package", File.ReadAllText(onDrive));
+        }
+
+        [Fact]
         public void RemoteDisplayStartsForTheConnectedMeter()
         {
             string arguments = Path.Combine(Downloads, "arguments.txt");
