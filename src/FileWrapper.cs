@@ -21,7 +21,7 @@ namespace EldeTix
         {
             // Takes status reporting and cancellation from the transfer manager, so cancelling its
             // transfer ends this read.
-            return OpenRead(path, transferManager.TransferStatus, transferManager.CancelTransfer.Token);
+            return OpenRead(path, transferManager.TransferStatus, transferManager.CancelTransferToken);
         }
         public Stream OpenRead(string path, TransferStatusHandler transferStatus)
         {

@@ -941,7 +941,7 @@ namespace EldeTix
             string drive = MSCUserData;
             if (Directory.Exists(drive))
             {
-                Process explorer = new Process();
+                using Process explorer = new Process();
                 explorer.StartInfo.FileName = "Explorer.exe";
                 explorer.StartInfo.Arguments = drive;
                 explorer.Start();

@@ -59,6 +59,7 @@ namespace EldeTix
             BatchTransferTextBase = TransferText;
             Total = transferCount;
             Completed = 0;
+            Progress = 0;
             Status = TransferText;
         }
         

@@ -166,10 +166,12 @@ namespace EldeTix.MeasurementBrowser
             // unreachable.
             CheckStorage();
 
-            if (SelectedMeasurementList != null)
+            // Read once, as the selection may change while this runs on a background task.
+            MeasurementFileList selectedList = SelectedMeasurementList;
+            if (selectedList != null)
             {
-                MeterFileWrapper.RescanDirectory( SelectedMeasurementList.MeasurementPath + "/");
-                _selectedMeasurementList.ScanMeasurements();
+                MeterFileWrapper.RescanDirectory( selectedList.MeasurementPath + "/");
+                selectedList.ScanMeasurements();
             }
             UpdateProperty("SelectedMeasurementList");
             UpdateProperty("AnyMeasurementSelected");

@@ -60,7 +60,7 @@ namespace EldeTix.MeasurementBrowser
                     // A failure to start Explorer is swallowed so the click never raises.
                     try
                     {
-                        Process OpenFolder = new Process();
+                        using Process OpenFolder = new Process();
                         OpenFolder.StartInfo.FileName = "Explorer.exe";
                         OpenFolder.StartInfo.Arguments = Browser.SelectedMeasurementList.MeasurementPath;
                         OpenFolder.Start();

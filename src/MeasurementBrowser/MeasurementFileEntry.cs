@@ -222,11 +222,12 @@ namespace EldeTix.MeasurementBrowser
                     // Several entries share the batch status, so the count goes under a lock. It
                     // is counted even when single files failed, because ExportFile swallows their
                     // errors.
-                    lock (totalTransferStatus)
-                        totalTransferStatus.CountComplete();
+                    if (totalTransferStatus != null)
+                        lock (totalTransferStatus)
+                            totalTransferStatus.CountComplete();
                 });
                 task.Start();
-                task.Wait(cancelExport.Token);
+                task.Wait(cancelExport?.Token ?? default(CancellationToken));
             }
             catch (Exception e)
             {

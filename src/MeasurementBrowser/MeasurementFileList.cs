@@ -112,10 +112,10 @@ namespace EldeTix.MeasurementBrowser
                 {
                     // Now update measurement list (removing non present item, Adding new one, and updating existing)
                     List<MeasurementFileEntry> oldEntries = Measurements.ToList();
-                    // Example: for index 5, numbers 1 to 4 are checked below and entries above 5
+                    // Example: for index 5, numbers 1 to 4 are checked below and entries from 5 up
                     // are dropped afterwards. The query runs over the snapshot, so removals during
                     // the loop don't disturb it.
-                    var newEntries = oldEntries.Where(measurement => measurement.MeasurementNumber > MeasurementIndex); //Removing old measurements 
+                    var newEntries = oldEntries.Where(measurement => measurement.MeasurementNumber >= MeasurementIndex); //Removing old measurements 
                     for (int i = 1; i < MeasurementIndex; i++)
                     {
                         // Check if in in old entries
@@ -175,7 +175,7 @@ namespace EldeTix.MeasurementBrowser
             string msg = "Exporting checked measurements: ";
             // The batch size is set before the loop. Entries are exported one after another
             // because each ExportTo blocks.
-            totalTransferStatus.StartBatch(msg,checkedItems.Count());
+            totalTransferStatus?.StartBatch(msg,checkedItems.Count());
             foreach (var item in checkedItems)
                 item.ExportTo(path, totalTransferStatus, cancelExport);
         }
@@ -195,12 +195,13 @@ namespace EldeTix.MeasurementBrowser
             catch (Exception ex)
             {
                 // The failure reason is kept in the status so the message box below can show it.
-                transferStatus.Status = "Sheets export error: "+ex.Message;
+                if (transferStatus != null)
+                    transferStatus.Status = "Sheets export error: "+ex.Message;
                 success = false;
             }
             if (success && File.Exists(outputName))
             {
-                System.Diagnostics.Process proc = new System.Diagnostics.Process();
+                using System.Diagnostics.Process proc = new System.Diagnostics.Process();
                 proc.StartInfo.FileName = "Excel.exe";
                 // The full path is quoted so that a path with spaces arrives as one argument.
                 proc.StartInfo.Arguments = "\"" + Path.GetFullPath(outputName) + "\"";

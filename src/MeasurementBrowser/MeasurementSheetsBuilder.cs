@@ -199,7 +199,7 @@ namespace EldeTix.MeasurementBrowser
                             // LoadCSVEntries may return null, but the Select would run before the
                             // null check below; the first CSV row holds feature names and the
                             // second holds the values.
-                            string[][] csvEntries = measurement.LoadCSVEntries(cancelExport.Token).Select(row => row.ToArray()).ToArray();
+                            string[][] csvEntries = measurement.LoadCSVEntries(cancelExport?.Token ?? default(CancellationToken)).Select(row => row.ToArray()).ToArray();
 
                             // A measurement needs a header row and at least one value row;
                             // otherwise it takes no sheet row, but it still counts toward
@@ -414,7 +414,7 @@ namespace EldeTix.MeasurementBrowser
                                 if (notesSheet != null)
                                 {
                                     notesSheet.Cells[notesPosY, 1].Value = measurement.MeasurementName;
-                                    notesSheet.Cells[notesPosY, 2].Value = measurement.ReadTextNote(cancelExport.Token);
+                                    notesSheet.Cells[notesPosY, 2].Value = measurement.ReadTextNote(cancelExport?.Token ?? default(CancellationToken));
                                 }
 
                                 // Grid sheets advance one row per measurement; logging sheets

@@ -80,6 +80,8 @@ namespace EldeTix.Tests
                 ExcelWorksheet notes = package.Workbook.Worksheets["Notes"];
                 Assert.Equal(new object[] { "MEAS0001", "Note 1", "MEAS0002", "Note 2", null }, new[] { notes.Cells[2, 1].Value, notes.Cells[2, 2].Value, notes.Cells[3, 1].Value, notes.Cells[3, 2].Value, notes.Cells[4, 1].Value });
             }
+            // Without a transfer manager there is no status or cancel, and the sheet is still made.
+            Assert.True(new MeasurementSheetsBuilder(list).CreateExcelSheet(Workbook, null, null));
         }
 
         [Fact]

@@ -89,6 +89,13 @@ namespace EldeTix.Tests
             Assert.Equal("Note 2", File.ReadAllText(Path.Combine(target, "MEAS0002.TXT")));
             Assert.Equal("Exporting checked measurements: 2/2", transfer.TransferStatus.Status);
             Directory.Delete(target, true);
+
+            // Without a transfer manager there is no status or cancel, and the files still come.
+            list.Measurements[0].Checked = false;
+            target = Directory.CreateTempSubdirectory("export").FullName;
+            list.ExportFilesTo(target, null);
+            Assert.Equal(new[] { "MEAS0002.CSV", "MEAS0002.TXT" }, Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+            Directory.Delete(target, true);
         }
 
         [Fact]
