@@ -96,6 +96,19 @@ namespace EldeTix
             ShowWifiPWDDialog(sender as MeterEntry);
         }
 
+        protected override void OnClosed(EventArgs e)
+        {
+            // Entries added to the saved list outlive this window, so they let go of it here.
+            foreach (MeterEntry meter in Connections)
+            {
+                meter.OnDeviceInfoConnectionFailed -= OnDeviceInfoConnectionFailed;
+                meter.OnDeviceInfoNotReceived -= OnDeviceInfoNotReceived;
+                meter.OnDeviceInfoReceived -= OnMeterInfoComplete;
+                meter.OnRemoteKeyRequested -= OnRemoteKeyRequested;
+            }
+            base.OnClosed(e);
+        }
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>

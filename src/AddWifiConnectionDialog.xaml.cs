@@ -78,14 +78,14 @@ namespace EldeTix
                 {
                     WifiConnection = new MeterEntry() { HostName = HostName, HostPort = HostPort, MeterConnectionType = MeterEntry.ConnectionType.WIFI };
                     Connections.Add(WifiConnection);
+                    // Handlers are attached once per entry, so a reused entry raises each
+                    // callback once.
+                    WifiConnection.OnDeviceInfoReceived += OnDeviceInfoReceived;
+                    WifiConnection.OnDeviceInfoNotReceived += OnDeviceInfoNotReceived;
                 }
                 // The key is refreshed on each attempt so a corrected key applies to a reused
                 // entry.
                 WifiConnection.RemoteKey = RemoteKey;
-                // Handlers are attached on every click, so a reused entry carries one more
-                // subscription per retry and can raise the callbacks several times.
-                WifiConnection.OnDeviceInfoReceived += OnDeviceInfoReceived;
-                WifiConnection.OnDeviceInfoNotReceived += OnDeviceInfoNotReceived;
                 WifiConnection.DeviceInfoRequest(false);
             }
         }
@@ -95,6 +95,17 @@ namespace EldeTix
         private void Button_Cancel_Click(object sender, RoutedEventArgs e)
         {
             Close();
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            // A connected entry outlives this dialog, so the entries let go of it here.
+            foreach (MeterEntry connection in Connections)
+            {
+                connection.OnDeviceInfoReceived -= OnDeviceInfoReceived;
+                connection.OnDeviceInfoNotReceived -= OnDeviceInfoNotReceived;
+            }
+            base.OnClosed(e);
         }
     }
 }

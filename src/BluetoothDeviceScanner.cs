@@ -41,12 +41,12 @@ namespace EldeTix
             {
                 foreach (string MAC in BTHENUM.GetSubKeyNames())
                 {
-                    // Filters by suffix match, so the address string must match the tail of the
-                    // registry subkey name.
-                    if (DeviceAddress == null || MAC.EndsWith(DeviceAddress))
+                    RegistryKey device = BTHENUM.OpenSubKey(MAC);
+                    foreach (string deviceName in device.GetSubKeyNames())
                     {
-                        RegistryKey device = BTHENUM.OpenSubKey(MAC);
-                        foreach (string deviceName in device.GetSubKeyNames())
+                        // The top-level subkeys name services. The address is part of each
+                        // device instance's subkey name below them, so the filter applies here.
+                        if (DeviceAddress == null || deviceName.ToUpper().Contains(DeviceAddress.ToUpper()))
                         {
                             RegistryKey entry = device.OpenSubKey(deviceName);
                             if (entry is RegistryKey)

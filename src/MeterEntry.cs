@@ -335,8 +335,12 @@ namespace EldeTix
 
         public void TransferUpdatePackageToMeter(string sourcePath)
         {
+            Task previousTask = MeterUpdateTask;
             MeterUpdateTask = Task.Run(() =>
             {
+                // A cancelled transfer may still be leaving its write loop. It ends, cleanup
+                // included, before this one resets the stop flag.
+                previousTask?.Wait();
                 bool isUsb = MeterConnectionType == ConnectionType.USB;
                 FileWrapper fileWrapper = this.FileWrapper;
                 // Only USB and WiFi have a file wrapper. On this path OnUpdateTransferStarted is
@@ -706,10 +710,11 @@ namespace EldeTix
                     EASerialProtocol.PacketRequest lockedRequest = protocol.GetRXHandler((int)SerialMessage.MSG_REMOTE_CONTROL_LOCKED);
                     versionRequest.OnRXPacketReceived += VersionReceivedPacket_OnRXPacketReceived;
                     lockedRequest.OnRXPacketReceived += UnlockRemotePacket_OnRXPacketReceived;
-                    // The loop has no time limit. It ends only when the port closes, the version
-                    // handler reports Done, or a valid version has been received on this
-                    // connection.
-                    while (protocol.IsPortOpen && !versionRequest.Done && (!VersionValid || !OnceConnected || outDated))
+                    // The loop ends when the port closes, the version handler reports Done, a valid
+                    // version has been received on this connection, or 10 s have passed without
+                    // one.
+                    DateTime started = DateTime.Now;
+                    while (protocol.IsPortOpen && !versionRequest.Done && (!VersionValid || !OnceConnected || outDated) && (DateTime.Now - started).TotalSeconds < 10d)
                     {
                         if (MeterConnectionType.Equals(ConnectionType.WIFI))
                         {

@@ -37,7 +37,7 @@ namespace EldeTix
             if (SelectedDevice != null)
 			{
 				// The handler is attached before the request is sent, so a fast reply cannot be
-				// missed. The dialog closes right away either way.
+				// missed. The dialog closes right away either way, and lets go of the device then.
 				SelectedDevice.OnDeviceInfoReceived += OnDeviceInfoReceived;
                 SelectedDevice.DeviceInfoRequest(false);
 			}
@@ -47,6 +47,16 @@ namespace EldeTix
         private void Button_Cancel_Click(object sender, RoutedEventArgs e)
         {
             Close();
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            // The device outlives this dialog, so it lets go of the dialog here.
+            if (SelectedDevice != null)
+            {
+                SelectedDevice.OnDeviceInfoReceived -= OnDeviceInfoReceived;
+            }
+            base.OnClosed(e);
         }
     }
 }

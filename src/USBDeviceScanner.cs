@@ -114,8 +114,8 @@ namespace EldeTix
 
                             // Matching is by prefix, so several entries can take the same
                             // instance's port or prefix. A later instance overwrites an earlier
-                            // one.
-                            var COMConns = DetectedDeviceEntries.Where(device => InstanceID.StartsWith(device.ParentIDPrefix)).ToList();
+                            // one. An entry without a prefix matches no instance.
+                            var COMConns = DetectedDeviceEntries.Where(device => device.ParentIDPrefix.Length > 0 && InstanceID.StartsWith(device.ParentIDPrefix)).ToList();
                             if (Service != null)
                             {
                                 // The comparison is ordinal and case-sensitive, and only USBSTOR

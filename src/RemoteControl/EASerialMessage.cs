@@ -245,8 +245,8 @@ namespace EldeTix.RemoteControl
             }
 
             // The size field is rewritten from the unescaped buffer length minus the start byte
-            // and the two size bytes, so it equals numParams × 2 + 2.
-            int size = data.Length - 4;
+            // and the size and command pairs, so it equals numParams × 2 + 2.
+            int size = data.Length - 5;
             dataOut[1] = (byte)(size & 0x7f);
             dataOut[2] = (byte)((size >> 7) & 0x7f);
 

@@ -127,9 +127,8 @@ namespace EldeTix.RemoteControl
         /// </summary>
         /// <param name="request">The packet to send, and target receive command</param>
         private void SendCurrentPacket(PacketRequest request) {
-            // Repeats until the request is transmitted or cancelled; a send that reports failure
-            // loops straight into another send with no delay.
-            while (request.needsTransmit) {
+            // One try per call; SendPacket sends again after its timeout, up to its retry count.
+            if (request.needsTransmit) {
                 if (!IsPortOpen)
                     return;
 
@@ -169,8 +168,9 @@ namespace EldeTix.RemoteControl
                         }
 
                         // Setting Transmitted also signals the request's notifier, which wakes
-                        // WaitPacket in SendPacket.
-                        request.Transmitted = ack;
+                        // WaitPacket in SendPacket. A missing ack leaves it to time out there.
+                        if (ack)
+                            request.Transmitted = true;
                     }
                 }
             }
@@ -320,7 +320,7 @@ namespace EldeTix.RemoteControl
 
         public bool PendSendPacket(EASerialMessage packet) {
 
-            PacketRequest newRequest = new PacketRequest(this, packet, -1, PacketRequest.ReceiveMode.TRANSMIT_ONLY);
+            using PacketRequest newRequest = new PacketRequest(this, packet, -1, PacketRequest.ReceiveMode.TRANSMIT_ONLY);
             SendPacket(newRequest);
             // False when the request was cancelled by timeout or port close.
             return newRequest.Transmitted;
@@ -329,7 +329,7 @@ namespace EldeTix.RemoteControl
 
         public EASerialMessage SendPacketForResult(EASerialMessage inputMesssage, int command) {
 
-            PacketRequest newRequest = new PacketRequest(this, inputMesssage, command, PacketRequest.ReceiveMode.SINGLE);
+            using PacketRequest newRequest = new PacketRequest(this, inputMesssage, command, PacketRequest.ReceiveMode.SINGLE);
             SendPacket(newRequest);
             // Null if the request timed out or was cancelled before a reply with that command
             // arrived.
@@ -340,7 +340,11 @@ namespace EldeTix.RemoteControl
 
             PacketRequest newRequest = new PacketRequest(this, inputMesssage, -1, PacketRequest.ReceiveMode.TRANSMIT_ONLY);
             // Fire-and-forget; send failures are only reported through OnPacketWarning.
-            new Task(() => SendPacket(newRequest)).Start();
+            new Task(() =>
+            {
+                using (newRequest)
+                    SendPacket(newRequest);
+            }).Start();
         }
 
 

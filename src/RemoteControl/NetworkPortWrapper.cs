@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
@@ -46,9 +47,10 @@ namespace EldeTix.RemoteControl
 
                         ClientStream.WriteTimeout = 1000;
 
-                        // One reader thread per successful Open; it ends when IsOpen turns false.
+                        // One reader thread per successful Open, for this connection's stream; it
+                        // ends when IsOpen turns false or another Open replaced the stream.
                         Thread receiveThread = new Thread(ReceiveThread);
-                        receiveThread.Start();
+                        receiveThread.Start(ClientStream);
 
                         return true;
                     }
@@ -61,14 +63,17 @@ namespace EldeTix.RemoteControl
             }
         }
 
-        private void ReceiveThread()
+        private void ReceiveThread(object stream)
         {
 
-            while (IsOpen)
+            while (IsOpen && ClientStream == stream)
             {
                 try
                 {
-                    int data = ClientStream.ReadByte();
+                    int data = ((NetworkStream)stream).ReadByte();
+                    // The end of the stream: the meter has closed the connection.
+                    if (data < 0)
+                        throw new EndOfStreamException();
 
                     // Shares the Client lock with Close, so the stream is not closed while a byte
                     // is being delivered.
@@ -82,8 +87,9 @@ namespace EldeTix.RemoteControl
                 catch (Exception)
                 {
                     // Any read error closes the connection, and the loop then stops because IsOpen
-                    // is false.
-                    Close();
+                    // is false. A reader left from before a reconnect closes nothing.
+                    if (ClientStream == stream)
+                        Close();
                 }
             }
 

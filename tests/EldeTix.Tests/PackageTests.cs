@@ -220,6 +220,43 @@ namespace EldeTix.Tests
             Assert.False(File.Exists(Path.Combine(Fixture.Folder, "UPDATES", "UPDATE.EAP")));
         }
 
+        [Fact]
+        public void TransferStartedAgainAfterACancelLetsTheCancelledOneEnd()
+        {
+            string large = Download("pkg3_4_6_SM90.eap", new string('0', 10000000));
+            string small = Download("pkg3_4_7_SM90.eap", "new package");
+            MeterEntry meter = Fixture.ConnectedMeter();
+            meter.RebootOnUpdateInstall = false;
+            List<string> statuses = new List<string>();
+            int restarted = 0;
+            CountdownEvent finished = new CountdownEvent(2);
+            meter.OnUpdateTransferFinished += (sender, e) => finished.Signal();
+            meter.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "UpdateDeviceStatus")
+                {
+                    lock (statuses)
+                    {
+                        statuses.Add(meter.UpdateDeviceStatus);
+                    }
+                }
+                if (e.PropertyName == "EAPWriteProgress" && meter.EAPWriteProgress > 0 && Interlocked.Exchange(ref restarted, 1) == 0)
+                {
+                    // As a user clicks Cancel and then Update while the first transfer still writes.
+                    meter.CancelTransfer();
+                    meter.TransferUpdatePackageToMeter(small);
+                    Thread.Sleep(500);
+                }
+            };
+
+            meter.TransferUpdatePackageToMeter(large);
+
+            Assert.True(finished.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Contains("Cancelled", statuses);
+            Assert.Equal("Transfer Ok. Meter ready to install update", meter.UpdateDeviceStatus);
+            Assert.Equal("new package", File.ReadAllText(Path.Combine(Fixture.Folder, "UPDATES", "UPDATE.EAP")));
+        }
+
         private static void Transfer(MeterEntry meter, string package)
         {
             int started = 0;

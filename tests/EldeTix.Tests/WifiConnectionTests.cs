@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using EldeTix.RemoteControl;
 using Xunit;
@@ -43,6 +46,68 @@ namespace EldeTix.Tests
 
             Assert.True(MeterFixture.Request(meter, failed));
             Assert.False(meter.Connected);
+        }
+    }
+
+    /// <summary>
+    /// Peers on the meter's port that are not meters: one ends its side at once, one never
+    /// answers.
+    /// </summary>
+    public class UnansweredRequestTests
+    {
+        /// <summary>
+        /// How long the meter's info request, once connected, takes to end without the info.
+        /// </summary>
+        private static TimeSpan RequestTime(string address)
+        {
+            MeterEntry meter = MeterFixture.WifiMeter(address, MeterFixture.Key);
+            ManualResetEventSlim notReceived = new ManualResetEventSlim();
+            meter.OnDeviceInfoNotReceived += (sender, e) => notReceived.Set();
+            DateTime started = DateTime.Now;
+            Assert.True(MeterFixture.Request(meter, notReceived));
+            return DateTime.Now - started;
+        }
+
+        [Fact]
+        public void PeerThatEndsItsSideEndsTheRequest()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.15"), 23);
+            listener.Start();
+            List<TcpClient> peers = new List<TcpClient>();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient peer = listener.AcceptTcpClient();
+                        peer.Client.Shutdown(SocketShutdown.Send);
+                        lock (peers)
+                        {
+                            peers.Add(peer);
+                        }
+                    }
+                }
+                catch (SocketException)
+                {
+                    // The listener was stopped.
+                }
+            }) { IsBackground = true }.Start();
+            Assert.True(RequestTime("127.0.0.15") < TimeSpan.FromSeconds(5));
+            listener.Stop();
+            lock (peers)
+            {
+                peers.ForEach(peer => peer.Close());
+            }
+        }
+
+        [Fact]
+        public void SilentPeerEndsTheRequest()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.16"), 23);
+            listener.Start();
+            RequestTime("127.0.0.16");
+            listener.Stop();
         }
     }
 
@@ -92,6 +157,7 @@ namespace EldeTix.Tests
         public event EventHandler OnPortClosed;
         public event DataReceivedEvent OnDataReceived;
         public List<byte> Written { get; } = new List<byte>();
+        public bool WritesFail { get; set; }
         private readonly System.Collections.Concurrent.BlockingCollection<byte> Pending = new System.Collections.Concurrent.BlockingCollection<byte>();
 
         public bool IsOpen { get; private set; }
@@ -120,6 +186,10 @@ namespace EldeTix.Tests
 
         public bool WriteData(byte[] data)
         {
+            if (WritesFail)
+            {
+                return false;
+            }
             lock (Written)
             {
                 Written.AddRange(data);
@@ -165,7 +235,29 @@ namespace EldeTix.Tests
                 // The packet's bytes hold no raw 0xF1: the one there is the receiver's answer.
                 Assert.Equal(1, port.Written.Count(data => data == 0xF1));
                 Assert.Equal(0xF1, port.Written.Last());
+                // The size field counts the parameter count field and the parameters' bytes.
+                Assert.Equal(8, port.Written[1] | port.Written[2] << 7);
             }
+            // The send's request let go of the protocol once done: only the test listens.
+            Delegate listeners = (Delegate)typeof(EASerialProtocol).GetField("OnPacketReceived", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(protocol);
+            Assert.Single(listeners.GetInvocationList());
+        }
+
+        [Fact]
+        public void SendThatKeepsFailingGivesUp()
+        {
+            LoopbackPort port = new LoopbackPort() { WritesFail = true };
+            EASerialProtocol protocol = new EASerialProtocol(port, true);
+            bool sent = true;
+            ManualResetEventSlim ended = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                sent = protocol.PendSendPacket(new EASerialMessage(4112, 0));
+                ended.Set();
+            }) { IsBackground = true }.Start();
+
+            Assert.True(ended.Wait(TimeSpan.FromSeconds(10)));
+            Assert.False(sent);
         }
     }
 }
