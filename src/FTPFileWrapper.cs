@@ -197,8 +197,7 @@ namespace EldeTix
             {
                 List<string> files = directory.Files.Select(file => directory.DirName + file.Name).ToList();
 
-                bool r = files.Any(file => file.ToUpper().Equals(path.ToUpper()));
-                return r;
+                return files.Any(file => file.ToUpper().Equals(path.ToUpper()));
             }
             else
                 return false;

@@ -37,15 +37,14 @@ namespace EldeTix
         {
             using (System.Timers.Timer UpdateTimer = new System.Timers.Timer())
             {
-                TransferManager This = this;
-                UpdateTimer.Elapsed += new ElapsedEventHandler((sender, e) => { if (OnUpdateTimerElapsed != null) OnUpdateTimerElapsed.Invoke(This, e); });
+                UpdateTimer.Elapsed += new ElapsedEventHandler((sender, e) => { if (OnUpdateTimerElapsed != null) OnUpdateTimerElapsed.Invoke(this, e); });
                 UpdateTimer.Interval = Interval;
                 UpdateTimer.Enabled = true;
                 if (OnTransferTaskStarted != null)
                 {
                     try
                     {
-                        Task InitialTransferTask = new Task(() => OnTransferTaskStarted.Invoke(This, new EventArgs()));
+                        Task InitialTransferTask = new Task(() => OnTransferTaskStarted.Invoke(this, new EventArgs()));
                         InitialTransferTask.Start();
                         // Cancelling the token raises OperationCanceledException here, and the
                         // catch passes it to TransferStatus like any other error. The task itself

@@ -315,7 +315,7 @@ namespace EldeTix.MeasurementBrowser
 
                                     for (int i = 0; i < SelectedSheetDefinition.measColStep - 1; i++)
                                     {
-                                        if (dataSheet.Cells[4, dataPosX + i].Value != null)
+                                        if (dataSheet.Cells[numDataRows, dataPosX + i].Value != null)
                                         {
                                             Tuple<string, int> featureTemplateLogging = new Tuple<string, int>(dataSheet.Cells[numDataRows, dataPosX + i].Value.ToString(), dataPosX + i);
                                             featureOutTemplateLogging.Add(featureTemplateLogging);
@@ -347,7 +347,7 @@ namespace EldeTix.MeasurementBrowser
                                 else
                                 {
                                     // Regular INSOUT templates - find features we have available...
-                                    for (int i = (int)lastColumn + 1; i <= lastDataCol; i++)
+                                    for (int i = lastColumn + 1; i <= lastDataCol; i++)
                                     {
                                         // Any non-empty cell in the header row that matches
                                         // measLine counts as a feature, and its column is where
@@ -362,9 +362,6 @@ namespace EldeTix.MeasurementBrowser
 
                                 foreach (Tuple<string, int> feature in featureOutTemplate)
                                 {
-                                    string outTemp = feature.Item1;
-                                    int pos = feature.Item2;
-
                                     // Transfer values from the CSV file to the correct column in the sheet for the features we have in the current measurement
                                
                                     // Create inner join
@@ -388,9 +385,6 @@ namespace EldeTix.MeasurementBrowser
                                 {
                                     foreach (Tuple<string, int> feature in featureOutTemplate)
                                     {
-                                        string outTemp = feature.Item1;
-                                        int pos = feature.Item2;
-
                                         // Transfer values from the CSV file to the correct column in the sheet for the features we have in the current measurement
                                         // Create inner join
                                         IEnumerable<Tuple<string[], int>> feats = from headerOut in featureOutTemplateLogging

@@ -85,7 +85,7 @@ namespace EldeTix.RemoteControl
                     data[dataID] = input;
                 // There is no bounds check here, so a payload longer than the declared parameters
                 // will overrun the buffer.
-                if (input != 0xF2)
+                if (input != escapeEnd)
                     dataID++;
             }
         }
@@ -116,13 +116,11 @@ namespace EldeTix.RemoteControl
         }
         private int ConvInt14(byte lower, byte upper)
         {
-            int value = (int)((lower < 0) ? lower + 0x80 : lower) + ((int)((upper < 0) ? upper + 0x80 : upper) << 7);
-            return value;
+            return ((lower < 0) ? lower + 0x80 : lower) + (((upper < 0) ? upper + 0x80 : upper) << 7);
         }
         private int ConvInt16(byte lower, byte upper)
         {
-            int value = (int)((lower < 0) ? lower + 0x100 : lower) + ((int)((upper < 0) ? upper + 0x100 : upper) << 8);
-            return value;
+            return ((lower < 0) ? lower + 0x100 : lower) + (((upper < 0) ? upper + 0x100 : upper) << 8);
         }
         /// <summary>
         /// Read a (signed) 16-bit parameter from message data as int
@@ -144,7 +142,7 @@ namespace EldeTix.RemoteControl
         public float ReadParamDB(int index)
         {
             if (index < numParams)
-                return (float)ReadParam16(index) / (float)10;
+                return (float)ReadParam16(index) / 10;
             else
                 return -100;
         }
@@ -200,7 +198,7 @@ namespace EldeTix.RemoteControl
         /// <returns>Floating point value of message</returns>
         public float ReadFloat(int index, int scale)
         {
-            return (float)(ReadParam16(index)) / (float)scale;
+            return (float)ReadParam16(index) / scale;
         }
         /// <summary>
         /// Apply packet escape rules on current packet data
