@@ -437,9 +437,9 @@ namespace EldeTix
 
                 var filenames = content.Split('\n');
                  
-                foreach (var var in filenames)
+                foreach (var filename in filenames)
                 {
-                    var newPackage = PackageFromFileName(var);
+                    var newPackage = PackageFromFileName(filename);
                     if (newPackage!=null)
                     {
                         newPackage.Downloadable = true;
@@ -495,9 +495,9 @@ namespace EldeTix
 
             if (Directory.Exists(EAPCollectionPath))
             {
-                foreach (var var in files)
+                foreach (var file in files)
                 {
-                    var fileName = Path.GetFileName(var);
+                    var fileName = Path.GetFileName(file);
                     var preFix = "pkg";
                     if (fileName.StartsWith(preFix) && Path.GetExtension(fileName).ToLower().Equals(".eap"))
                     {
@@ -522,11 +522,11 @@ namespace EldeTix
                 if (Directory.Exists(remoteDisplayPath))
                 {
                     var dirs = Directory.GetDirectories(remoteDisplayPath);
-                    foreach (var var in dirs)
+                    foreach (var dir in dirs)
                     {
-                        if (Directory.Exists(var))
+                        if (Directory.Exists(dir))
                         {
-                            var verStr = Path.GetFileName(var);
+                            var verStr = Path.GetFileName(dir);
                             var parts = verStr.Split('_');
                             if (parts.Length == 3 && parts.All(part => int.TryParse(part, out _)))
                             {

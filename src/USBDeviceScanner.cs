@@ -17,7 +17,7 @@ namespace EldeTix
             public string  SerialNumber { get; internal set; } = "";
             public string COMName { get; internal set; } = "";
             internal string  ParentIDPrefix { get; set; } = "";
-            internal string  MSCParentIDEPrefix { get; set; } = "";
+            internal string  MSCParentIDPrefix { get; set; } = "";
             internal string  MSCDeviceID { get; set; } = "";
 
             public bool COMConnected
@@ -125,7 +125,7 @@ namespace EldeTix
                                     string MSCParentIDPrefix = (string)Device_InstanceID_RegistryKey.GetValue("ParentIDPrefix");
                                     if (MSCParentIDPrefix != null)
                                     {
-                                        COMConns.ForEach(device => { device.MSCParentIDEPrefix = MSCParentIDPrefix; });
+                                        COMConns.ForEach(device => { device.MSCParentIDPrefix = MSCParentIDPrefix; });
                                     }
                                 }
                             }
